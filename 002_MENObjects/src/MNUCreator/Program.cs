@@ -101,10 +101,12 @@ namespace MNUCreator
                                 result.Add(obj);
                                 if (obj.mLabel.Length > longestLabel)
                                     longestLabel = obj.mLabel.Length;
-                                // The next line is read only after a successful read, so the loop
-                                // goes on from there.
-                                line = sR.ReadLine();
                             }
+                            // Button and ToggleButton leave the next keyword line in line. A read
+                            // cascade ends on its label line and a header with no ID on itself, so
+                            // the loop goes on from the line after it.
+                            if (obj.mID.Length == 0 || (obj is CascadeButton && obj.mIsRead))
+                                line = sR.ReadLine();
                         }
                     }
                     else if (MENObject.GetLineInfo(line) == MENKeyWord.MENU)
@@ -158,8 +160,9 @@ namespace MNUCreator
                                 menuObjects.Add(obj);
                                 if (obj.mLabel.Length > longestLabel)
                                     longestLabel = obj.mLabel.Length;
-                                line = sR.ReadLine();
                             }
+                            if (obj.mID.Length == 0 || (obj is CascadeButton && obj.mIsRead))
+                                line = sR.ReadLine();
                         }
                     }
                 }
