@@ -4,9 +4,6 @@ using System.Reflection;
 using MENObjects;
 using Xunit;
 
-// USERPROFILE, the console and the stand-in's system variables are process-wide.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class MENConverterTests : IDisposable
 {
     private readonly string mDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
