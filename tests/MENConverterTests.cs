@@ -21,18 +21,7 @@ public class MENConverterTests : IDisposable
     // Runs MNUCreator.exe's entry point and returns what it printed.
     private static string Convert(params string[] args)
     {
-        TextWriter console = Console.Out;
-        StringWriter printed = new StringWriter();
-        Console.SetOut(printed);
-        try
-        {
-            Assembly.Load("MNUCreator").EntryPoint.Invoke(null, new object[] { args });
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return printed.ToString();
+        return EntryPoint.Run(Assembly.Load("MNUCreator"), args);
     }
 
     // Writes the MEN text, converts it and returns the raw output, or null when none was written.

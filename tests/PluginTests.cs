@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Autodesk.AutoCAD.Customization;
 using Xunit;
 
@@ -33,19 +32,8 @@ public class PluginTests : IDisposable
     // Runs acad.exe with the plug-in and the given main file, and returns what it echoed.
     private static string StartAutoCAD(string mainCui)
     {
-        TextWriter console = Console.Out;
-        StringWriter echoed = new StringWriter();
-        Console.SetOut(echoed);
-        try
-        {
-            string plugin = typeof(MNUFileCreator.MNUCreator).Assembly.Location;
-            typeof(CustomizationSection).Assembly.EntryPoint.Invoke(null, new object[] { new[] { plugin, mainCui } });
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return echoed.ToString();
+        string plugin = typeof(MNUFileCreator.MNUCreator).Assembly.Location;
+        return EntryPoint.Run(typeof(CustomizationSection).Assembly, plugin, mainCui);
     }
 
     private static string Pad(string name)
