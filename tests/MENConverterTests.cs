@@ -39,11 +39,12 @@ public class MENConverterTests : IDisposable
     {
         string printed;
         string raw = ConvertMen(
-            "TOP_MENU\n  CASCADE_BUTTON UG_FILE\n  LABEL &File\n  BUTTON UG_HELLO\n  LABEL Hello\n  MESSAGE Says hello\n" +
-            "  BUTTON UG_BYE\n  LABEL Bye\nEND_OF_TOP_MENU\nMENU UG_FILE\n  BUTTON UG_FILE_NEW\n  LABEL &New...\n" +
-            "  BUTTON UG_FILE_OPEN\n  LABEL &Open...\nEND_OF_MENU\n", out printed);
+            "MENU UG_FILE\n  BUTTON\n  BUTTON UG_FILE_NEW\n  LABEL &New...\n  CASCADE_BUTTON UG_RECENT\n  LABEL Recent\n" +
+            "  SEPARATOR\n  END_OF_MENU\nTOP_MENU\n  CASCADE_BUTTON UG_FILE\n  LABEL &File\n  BUTTON UG_HELLO\n" +
+            "  LABEL Hello\n  MESSAGE Says hello\n  BUTTON UG_BYE\n  LABEL Bye\n  SEPARATOR\n  END_OF_TOP_MENU\n" +
+            "MENU UG_RECENT\n  BUTTON UG_FILE_OPEN\n  LABEL &Open...\nEND_OF_MENU\n", out printed);
 
-        Assert.Equal("0|&File\n1|&New...|UG_FILE_NEW\n1|&Open...|UG_FILE_OPEN\n0|Hello|UG_HELLO|Says hello\n0|Bye|UG_BYE\n",
+        Assert.Equal("0|&File\n1|&New...|UG_FILE_NEW\n1|Recent\n2|&Open...|UG_FILE_OPEN\n0|Hello|UG_HELLO|Says hello\n0|Bye|UG_BYE\n",
             raw.Replace("\r\n", "\n"));
         Assert.Contains("Mainmenu Entries parsed: 3", printed);
     }

@@ -75,7 +75,7 @@ namespace MNUCreator
                     {
                         // The loop starts on the TOP_MENU line itself, which goes to the branch
                         // below and only moves to the next line.
-                        while (line != null && MENObject.GetLineInfo(line) != MENKeyWord.END_OF_TOP_MENU)
+                        while (line != null && MENObject.GetLineInfo(line.Trim()) != MENKeyWord.END_OF_TOP_MENU)
                         {
                             line = line.Trim();
 
@@ -136,7 +136,7 @@ namespace MNUCreator
                         else
                             menus.Add(menu, menuObjects);
 
-                        while (line != null && MENObject.GetLineInfo(line) != MENKeyWord.END_OF_MENU)
+                        while (line != null && MENObject.GetLineInfo(line.Trim()) != MENKeyWord.END_OF_MENU)
                         {
                             line = line.Trim();
 
