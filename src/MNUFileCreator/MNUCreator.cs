@@ -23,7 +23,7 @@ namespace MNUFileCreator
 
         /*************************************/
 
-        #region === [Region] CHANGE ROTATION CENTERe [Start] ======================
+        #region === [Region] CHANGE ROTATION CENTER [Start] ======================
 
         private const string MACRO_ROTCENTER_ID = "SC_Toggle_Rotation_Center";
         private const string MACRO_ROTCENTER_Command = "SC_Toggle_Rotation_Center";
@@ -32,7 +32,7 @@ namespace MNUFileCreator
         private const string MACRO_ROTCENTER_Help = "Rotate around the selected object";
 
 
-        #endregion === [Region] CHANGE ROTATION CENTERe [End] =======================
+        #endregion === [Region] CHANGE ROTATION CENTER [End] =======================
 
         /*************************************/
 
@@ -48,7 +48,7 @@ namespace MNUFileCreator
 
         /*************************************/
 
-        #region === [Region] Object Moveement [Start] ======================
+        #region === [Region] Object Movement [Start] ======================
 
         private const string MACRO_MOVE_ID = "SC_Toggle_Object_Move_Mode";
         private const string MACRO_MOVE_Command = "SC_Toggle_Object_Move_Mode";
@@ -56,7 +56,7 @@ namespace MNUFileCreator
         private const string MACRO_MOVE_Img = "SC_MoveMode.png";
         private const string MACRO_MOVE_Help = "Activate object movement"; 
 
-        #endregion === [Region] Object Moveement [End] =======================
+        #endregion === [Region] Object Movement [End] =======================
 
         private System.Windows.Forms.Timer menuTimer;
 
