@@ -278,7 +278,6 @@ namespace MNUFileCreator
 
                             wsRef.SetParent(workspace.WorkspaceRibbonRoot);
                             workspace.WorkspaceRibbonRoot.WorkspaceTabs.Add(wsRef);
-                            wsRef = null;
                         }
 
                         found = true;
@@ -404,8 +403,7 @@ namespace MNUFileCreator
             }
 
             string menugroupname = mainCS.MenuGroup.Name;
-            string CUIName2 = mainCS.CUIFileName;
-            string strFile = "\"" + CUIName2 + "\"";
+            string strFile = "\"" + mainCS.CUIFileName + "\"";
 
             // FILEDIA 0 keeps cuiload from opening a file dialog. It is set back to 1 only after
             // the queued commands, because SendStringToExecute runs them later in order, not at
@@ -419,11 +417,8 @@ namespace MNUFileCreator
 
             // RIBBON needs no newline, because the space ends the command. MENUBAR 1 turns the
             // menu bar on so that the new pull-down menu can be seen.
-            string cmd1 = "RIBBON ";
-            string cmd2 = "MENUBAR 1\n";
-
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute(cmd1, false, false, true);
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute(cmd2, false, false, true);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute("RIBBON ", false, false, true);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute("MENUBAR 1\n", false, false, true);
                                 
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.SendStringToExecute("filedia 1 ", false, false, true);
         }
